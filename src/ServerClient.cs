@@ -36,8 +36,7 @@ public sealed class ServerClient
         if (string.IsNullOrEmpty(site)) return null;
         if (!site.Contains("://")) site = "https://" + site;
         if (!Uri.TryCreate(site, UriKind.Absolute, out var u) || u.Host.Length == 0) return null;
-        var local = u.Host == "localhost" || u.Host == "127.0.0.1";
-        if (u.Scheme != "https" && !(local && u.Scheme == "http")) return null;
+        if (!Updater.SafeScheme(u)) return null;
         return u.Scheme + "://" + u.Authority;
     }
 

@@ -260,10 +260,15 @@ public sealed class Updater
     {
         if (url == null || site == null || !Uri.TryCreate(url, UriKind.Absolute, out var u) || !Uri.TryCreate(site, UriKind.Absolute, out var s)) return false;
         if (!string.Equals(Bare(u.Host), Bare(s.Host), StringComparison.OrdinalIgnoreCase)) return false;
-        var local = u.Host == "localhost" || u.Host == "127.0.0.1";
-        // Plain http is allowed only for localhost and 127.0.0.1.
-        if (u.Scheme != "https" && !(local && u.Scheme == "http")) return false;
+        if (!SafeScheme(u)) return false;
         return u.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>https, or plain http only for localhost and 127.0.0.1.</summary>
+    public static bool SafeScheme(Uri u)
+    {
+        var local = u.Host == "localhost" || u.Host == "127.0.0.1";
+        return u.Scheme == "https" || (local && u.Scheme == "http");
     }
 
     private static string Bare(string host) => host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? host[4..] : host;

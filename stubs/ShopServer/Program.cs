@@ -150,9 +150,9 @@ api.MapPost("/sync", async (HttpContext ctx) =>
 
         foreach (var p in Items("products"))
         {
-            var taken = products.Any(x => (string?)x!["b"] == (string?)p["barcode"]);
+            var (item, taken) = AddProduct(p);
             done.Add(Answer((string?)p["key"], taken ? "barcode.taken" : null,
-                taken ? null : new JsonObject { ["id"] = AddProduct(p).item["id"]!.DeepClone() }));
+                taken ? null : new JsonObject { ["id"] = item["id"]!.DeepClone() }));
         }
         foreach (var s in Items("shifts"))
         {
