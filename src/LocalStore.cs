@@ -420,10 +420,11 @@ public sealed class LocalStore : IDisposable
                     AND (sent=0 OR (cancelled=1 AND cancel_sent=0))
                     """, ("$k", sk)).First()["n"]);
                 // pending counts this shift's sales that are unsent or have an unsent cancel, and
-                // inBatch counts those carried now. Example: a closed shift with 2 unsent sales,
-                // both in this batch, gives 2 <= 2, so the closing fields are sent.
+                // inBatch counts those carried now, a sale in both sales and cancels once. Example:
+                // a closed shift with 2 unsent sales, both in this batch, gives 2 <= 2, so the
+                // closing fields are sent.
                 var inBatch = sales.Count(x => (string)x["shift_key"]! == sk)
-                    + cancels.Count(x => (string)x["shift_key"]! == sk);
+                    + cancels.Count(x => (string)x["shift_key"]! == sk && !sales.Any(y => (string)y["key"]! == (string)x["key"]!));
                 // Without the closing fields the head only reports the opening. Apply then does
                 // not set sent_close, so the shift stays queued and is tried again later.
                 if (shift["closed_at"] is not null && pending <= inBatch)

@@ -48,6 +48,8 @@ public class RuleTests
         var shift = (string)store.StartShift("Mona", 0)["key"]!;
         for (var i = 0; i < 101; i++) store.AddSale(shift, new JsonObject(), 100, "cash", false);
         store.EndShift(shift, 10100, null);
+        // A cancelled sale in the batch rides in both sales and cancels but is one of the shift's sales.
+        store.CancelSale((string)store.ShiftSales(shift)[^1]["key"]!);
 
         var first = store.NextBatch();
         Assert.Equal(100, first["sales"]!.AsArray().Count);
