@@ -17,7 +17,7 @@ using Microsoft.Data.Sqlite;
 namespace SybeNix;
 
 /// <summary>
-/// Das Datenband der Kasse (CLAUDE.md §2.6): jeder Verkauf und jede Schichtbewegung wird erst
+/// Das Datenband der Kasse: jeder Verkauf und jede Schichtbewegung wird erst
 /// hier festgeschrieben und erst danach gesendet. Eingetippte Daten sind das Einzige, was nicht
 /// wiederherstellbar ist — der Store ist danach so konzipiert, dass nichts davon verloren geht.
 /// </summary>
@@ -143,7 +143,7 @@ public sealed class LocalStore : IDisposable
         lock (_lock) { Exec("DELETE FROM settings WHERE k=$k", ("$k", key)); }
     }
 
-    /// <summary>Der Gerätekey: verschlüsselt (DPAPI), nie im Klartext - CLAUDE.md §8.9.</summary>
+    /// <summary>Der Gerätekey: verschlüsselt (DPAPI), nie im Klartext.</summary>
     public string? DeviceKey
     {
         // Returns null when nothing is stored, the value is empty, or decoding fails (bad base64,
@@ -370,7 +370,7 @@ public sealed class LocalStore : IDisposable
     }
 
     /// <summary>Das nächste Paket: Verkäufe die am längsten warten, Storno nur zu einem
-    /// Verkauf der im Paket ist oder schon im Server liegt (Referenz - CLAUDE.md §2.1).</summary>
+    /// Verkauf der im Paket ist oder schon im Server liegt.</summary>
     public JsonObject NextBatch()
     {
         // Takes at most 100 of the oldest unsent sales. A cancel is included only if its sale is
