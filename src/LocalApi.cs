@@ -610,7 +610,7 @@ public static class LocalApi
         try
         {
             double d = n.GetValue<double>();
-            return d >= 0 && d <= (double)MaxCents && Math.Floor(d) == d ? (long)d : null;
+            return d >= 0 && d <= MaxCents && Math.Floor(d) == d ? (long)d : null;
         }
         catch {}
         return null;

@@ -444,14 +444,14 @@ public sealed class LocalStore : IDisposable
             // sent_close.
             return new JsonObject
             {
-                ["products"] = new JsonArray(products.Select(p => (JsonNode)new JsonObject
+                ["products"] = new JsonArray(products.Select(p => new JsonObject
                 {
                     ["key"] = (string)p["key"]!, ["barcode"] = (string)p["barcode"]!,
                     ["name"] = (string)p["name"]!, ["price"] = Convert.ToInt64(p["price"]),
                 }).ToArray()),
                 ["shifts"] = shifts,
-                ["sales"] = new JsonArray(sales.Select(s => (JsonNode)JsonNode.Parse((string)s["body"]!)!).ToArray()),
-                ["cancels"] = new JsonArray(cancels.Select(c => (JsonNode)new JsonObject { ["key"] = (string)c["key"]! }).ToArray()),
+                ["sales"] = new JsonArray(sales.Select(s => JsonNode.Parse((string)s["body"]!)!).ToArray()),
+                ["cancels"] = new JsonArray(cancels.Select(c => new JsonObject { ["key"] = (string)c["key"]! }).ToArray()),
             };
         }
     }
